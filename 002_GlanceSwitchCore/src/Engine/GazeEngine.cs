@@ -185,7 +185,7 @@ public sealed class GazeEngine
 	/// </summary>
 	public static IReadOnlyDictionary<string, IReadOnlyList<CalPoint>> AdjustedScreens(
 		Pose pose, IReadOnlyDictionary<string, ScreenCalibration> calibration) {
-		var observed = calibration.ToDictionary(kv => kv.Key, kv => kv.Value.Dots);
+		var observed = calibration.ToDictionary(kv => kv.Key, kv => (IReadOnlyList<CalPoint>)kv.Value.Dots);
 		// With fewer than two screens there is no separation to protect, so the full adjustment is
 		// always used.
 		if (calibration.Count < 2) {

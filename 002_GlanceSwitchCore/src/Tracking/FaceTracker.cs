@@ -177,7 +177,7 @@ public sealed class FaceTracker : IDisposable
     /// detections' points are in the frame's own coordinates.</summary>
     private List<Detection> DetectIn(Frame frame, RotatedRect box)
     {
-        Sampler.Crop(frame, box, DetectorSize, mirrored: false, pad: -1f, scale: 1f, _detectorInput);
+        Sampler.Crop(frame, box, DetectorSize, mirror: false, lo: -1f, hi: 1f, _detectorInput);
         using var outputs = Run(_detector, _detectorInput, DetectorSize);
         var regressors = outputs.First(r => r.Name == "regressors").AsEnumerable<float>().ToArray();
         var scores = outputs.First(r => r.Name == "classificators").AsEnumerable<float>().ToArray();
@@ -231,7 +231,7 @@ public sealed class FaceTracker : IDisposable
     /// depth rescaled out of crop relative units.</summary>
     internal Vector3[]? Landmarks(Frame frame, RotatedRect roi)
     {
-        Sampler.Crop(frame, roi, MeshSize, mirrored: false, pad: 0f, scale: 1f, _meshInput);
+        Sampler.Crop(frame, roi, MeshSize, mirror: false, lo: 0f, hi: 1f, _meshInput);
         using var outputs = Run(_mesh, _meshInput, MeshSize);
         float presence = outputs.First(r => r.Name == "conv2d_31").AsEnumerable<float>().First();
         // The presence logit goes through a sigmoid. Below 0.5 the mesh is treated as having lost
@@ -270,9 +270,9 @@ public sealed class FaceTracker : IDisposable
         var (yaw, pitch) = HeadAngles(p);
         float minX = p.Min(v => v.X), maxX = p.Max(v => v.X), minY = p.Min(v => v.Y), maxY = p.Max(v => v.Y);
         return new FaceReading(yaw, pitch, Eyes(frame, p),
-            headHeight: (maxY - minY) / frame.Height,
-            centreX: (minX + maxX) / 2.0 / frame.Width, centreY: (minY + maxY) / 2.0 / frame.Height,
-            faceWidth: (maxX - minX) / frame.Width);
+            FaceHeight: (maxY - minY) / frame.Height,
+            FaceX: (minX + maxX) / 2.0 / frame.Width, FaceY: (minY + maxY) / 2.0 / frame.Height,
+            FaceWidth: (maxX - minX) / frame.Width);
     }
 
     /// <summary>How the head is turned and tipped, in degrees. A line across the face from
@@ -340,7 +340,7 @@ public sealed class FaceTracker : IDisposable
         double side = width * IrisCropScale;
         var box = new RotatedRect((left.X + right.X) / 2, (left.Y + right.Y) / 2, side, side,
             Math.Atan2(right.Y - left.Y, right.X - left.X));
-        Sampler.Crop(frame, box, IrisSize, mirrored, pad: 0, scale: 1, _irisInput);
+        Sampler.Crop(frame, box, IrisSize, mirrored, lo: 0, hi: 1, _irisInput);
         using var outputs = Run(_iris, _irisInput, IrisSize);
         var eyes = outputs.First(r => r.Name == "output_eyes_contours_and_brows").AsEnumerable<float>().ToArray();
         var iris = outputs.First(r => r.Name == "output_iris").AsEnumerable<float>().ToArray();

@@ -1,3 +1,5 @@
+using GlanceSwitch.Core.Diagnostics;
+
 namespace GlanceSwitch.Core.Tracking;
 
 /// <summary>
@@ -100,5 +102,66 @@ public record struct Pose
         FaceHeight = faceHeight;
         FaceX = faceX;
         FaceY = faceY;
+    }
+}
+
+/// <summary>
+/// Turns each frame's <see cref="FaceReading"/> into a smoothed <see cref="Pose"/>. Every value
+/// runs through its own <see cref="OneEuroFilter"/>; the filters restart after a gap in frames,
+/// and an eye openness far below the typical one (a blink) leaves that frame's eyes unread.
+/// </summary>
+public sealed class PoseSmoother
+{
+    /// <summary>Frames further apart than this start the filters again.</summary>
+    private const double Gap = 0.5;
+
+    /// <summary>An openness under this share of the typical one is a blink.</summary>
+    private const double BlinkShare = 0.5;
+
+    /// <summary>How quickly the typical openness follows the current one, per frame.</summary>
+    private const double TypicalRate = 0.05;
+
+    private readonly OneEuroFilter _yaw = new(1.0, 0.05), _pitch = new(1.0, 0.05);
+    private readonly OneEuroFilter _eyeX = new(1.5, 1.0), _eyeY = new(1.5, 1.0), _eyeOpen = new(1.5, 1.0);
+    private readonly OneEuroFilter _faceHeight = new(0.5, 0.5), _faceX = new(0.5, 0.5), _faceY = new(0.5, 0.5);
+    private double? _lastTime;
+    private double? _typicalOpenness;
+
+    public void Reset()
+    {
+        foreach (var f in new[] { _yaw, _pitch, _eyeX, _eyeY, _eyeOpen, _faceHeight, _faceX, _faceY })
+            f.Reset();
+        _lastTime = null;
+        _typicalOpenness = null;
+    }
+
+    /// <summary>One frame; a null reading means no face, and gives no pose.</summary>
+    public Pose? Add(FaceReading? reading, double now)
+    {
+        if (reading is null)
+        {
+            TrackingLog.NoFace();
+            return null;
+        }
+        if (_lastTime is { } last && now - last > Gap)
+            Reset();
+        _lastTime = now;
+
+        double? openness = reading.Eyes?.Openness;
+        bool blink = openness is { } o && _typicalOpenness is { } typical && o < typical * BlinkShare;
+        if (openness is { } open)
+            _typicalOpenness = _typicalOpenness is { } t ? t + TypicalRate * (open - t) : open;
+        var eyes = blink ? null : reading.Eyes;
+
+        var raw = new Pose(reading.Yaw, reading.Pitch, eyes?.X, eyes?.Y, eyes?.Openness,
+            reading.FaceHeight, reading.FaceX, reading.FaceY);
+        var filtered = new Pose(
+            _yaw.Filter(raw.Yaw, now), _pitch.Filter(raw.Pitch, now),
+            eyes is { } e ? _eyeX.Filter(e.X, now) : null,
+            eyes is { } e2 ? _eyeY.Filter(e2.Y, now) : null,
+            eyes is { } e3 ? _eyeOpen.Filter(e3.Openness, now) : null,
+            _faceHeight.Filter(raw.FaceHeight, now), _faceX.Filter(raw.FaceX, now), _faceY.Filter(raw.FaceY, now));
+        TrackingLog.Frame(raw, filtered, openness, _typicalOpenness);
+        return filtered;
     }
 }
