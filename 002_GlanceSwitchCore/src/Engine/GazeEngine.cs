@@ -24,6 +24,7 @@ public sealed class GazeEngine
 	private readonly GazeClassifier _classifier = new();
 	private readonly DriftMonitor _drift = new();
 	private FocusTarget? _pendingTarget;
+	private FocusTarget? _appliedTarget;
 	private double _pendingSince;
 	private int _frameCount;
 	private string? _gazeDisplay;
@@ -44,6 +45,7 @@ public sealed class GazeEngine
 	public void Reset(string? display) {
 		_classifier.Reset(display);
 		_pendingTarget = null;
+		_appliedTarget = null;
 	}
 	public void HoldOff() {
 		_classifier.HoldOff();
@@ -84,6 +86,69 @@ public sealed class GazeEngine
 			_gazeY.Reset();
 		}
 		return new PointD(_gazeX.Filter(raw.X, now), _gazeY.Filter(raw.Y, now));
+	}
+
+	/// <summary>
+	/// One camera frame: decides which calibrated screen is faced and where on it the gaze falls,
+	/// and moves focus there through the focus driver once the dwell times have passed. Null when
+	/// there is no face or no connected display is calibrated.
+	/// </summary>
+	public GazeState? Update(Pose? pose, IReadOnlyList<Display> displays, IReadOnlyDictionary<string, ScreenCalibration> calibration, double now) {
+		if (pose is not { } current) {
+			TrackingLog.NoFace();
+			_pendingTarget = null;
+			return null;
+		}
+		_lastPose = (current, now);
+		_frameCount++;
+		var connected = calibration.Where(kv => displays.Any(d => d.Id == kv.Key)).ToDictionary(kv => kv.Key, kv => kv.Value);
+		if (connected.Count == 0) {
+			return null;
+		}
+
+		// Typing and mouse use hold every switch: no candidate builds up and no window is pending.
+		bool held = (_settings.PauseWhileTyping && _input.SecondsSinceKeyDown < _settings.TypingGraceSeconds) || _input.MouseRecentlyUsed;
+		if (held) {
+			HoldOff();
+		}
+		string? switched = null;
+		if (connected.Count == 1) {
+			// The classifier needs two screens; with one there is nothing to decide.
+			if (_classifier.Current != connected.Keys.First()) {
+				_classifier.Reset(connected.Keys.First());
+			}
+		} else {
+			var normalized = current.Normalized(AverageReference(connected));
+			switched = _classifier.Update(normalized, AdjustedScreens(current, connected), _settings.DwellMs / 1000, _settings.SwitchPoint, now,
+				other => EyeVote(current, _classifier.Current, other, connected));
+		}
+		if (_classifier.Current is not { } facingId || displays.FirstOrDefault(d => d.Id == facingId) is not { } facing) {
+			return null;
+		}
+
+		var point = SmoothedGazePoint(current, facing, connected, now);
+		bool eyes = connected[facingId].UnclampedEyeEstimate(current) is not null;
+		if (point is { } shown && _frameCount % 5 == 0) {
+			TrackingLog.Gaze(facing.Name, shown, eyes);
+		}
+		if (switched is not null) {
+			_pendingTarget = null;
+			_appliedTarget = null;
+			if (_focus.FocusedDisplay(displays)?.Id != facing.Id) {
+				_focus.FocusDisplay(facing, displays, point);
+			}
+		} else if (!held && _settings.FocusWithinScreen && point is { } gaze) {
+			// The same window or pane must stay under the gaze for the within-screen dwell.
+			var target = _focus.TargetAt(gaze);
+			if (_pendingTarget is null || !_pendingTarget.Same(target)) {
+				_pendingTarget = target;
+				_pendingSince = now;
+			} else if (now - _pendingSince >= _settings.WithinDwellMs / 1000 && _appliedTarget?.Same(target) != true) {
+				_focus.Apply(target, displays, _settings.AllowClick);
+				_appliedTarget = target;
+			}
+		}
+		return new GazeState(facing.Id, facing.Name, point, eyes);
 	}
 
 	/// <summary>The last head pose, if it was seen less than a quarter second ago.</summary>
