@@ -131,7 +131,7 @@ internal static class Screenshots
                     // shows its no-face state.
                     for (double t = 0; t < 4; t += 1.0 / 15)
                     {
-                        running.Add(new Pose(0, 0, 0, 0, 0.3, 0.3, 0.5, 0.5), t, faceDetected: false);
+                        running.Add(null, t);
                     }
                     return window;
                 });

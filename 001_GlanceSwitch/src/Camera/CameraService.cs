@@ -195,7 +195,7 @@ sealed class CameraService : IDisposable
         AppLogWrite($"camera open failed: {lastError}");
         var inUse = lastError is System.Runtime.InteropServices.COMException com
             && (uint)com.HResult is 0x80070020 or 0xC00D3704 or 0xC00DABE4;
-        Report(inUse ? CameraProblem.InUse : CameraProblem.OpenFailed,
+        Report(inUse ? CameraProblem.InUse : CameraProblem.Failed,
             inUse ? "The camera is in use by another app" : "The camera couldn't be opened");
     }
 
@@ -259,7 +259,7 @@ sealed class CameraService : IDisposable
         if (generation != _generation) return;
 
         var pose = _smoother.Add(reading, now);
-        Frame?.Invoke(pose, status == FaceStatus.Unknown);
+        Frame?.Invoke(pose, status == FaceStatus.TooSmall);
     }
 
     /// <summary>MJPEG loop: one reader pulls part headers off the single stream; every

@@ -219,7 +219,7 @@ internal sealed class SettingsWindow : Window
         var recorder = new HotKeyRecorder(_settings);
         // Why the shortcut isn't active (usually another app holds it), under the field rather
         // than only in the tray.
-        var problem = Kit.Text("", "Caption", foreground: Kit.Brush("Warning"));
+        var problem = Kit.Text("", "Caption", color: Kit.Brush("Warning"));
         var grid = Kit.Row("Pause / resume shortcut", "Works in any app.",
             "System-wide shortcut to pause or resume tracking. Click and type a new combination (must include Ctrl, Alt or Win). Esc cancels.",
             recorder);
