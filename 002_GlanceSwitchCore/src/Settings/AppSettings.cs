@@ -39,6 +39,7 @@ public sealed class AppSettings : INotifyPropertyChanged
         public bool ShowGazeDot;
         public string CameraId = "";
         public HotKeyCombo HotKey = new(0x3, 0x47, "G");
+        public bool OnboardingDone;
         /// <summary>Camera id → display id → that display's calibration with that camera.</summary>
         public Dictionary<string, Dictionary<string, ScreenCalibration>> Calibrations = new();
     }
@@ -76,6 +77,8 @@ public sealed class AppSettings : INotifyPropertyChanged
     /// <summary>The chosen camera; "" means Automatic.</summary>
     public string CameraId { get => _s.CameraId; set => Set(ref _s.CameraId, value); }
     public HotKeyCombo HotKey { get => _s.HotKey; set => Set(ref _s.HotKey, value); }
+    /// <summary>The first-run wizard was finished; it is not shown again.</summary>
+    public bool OnboardingDone { get => _s.OnboardingDone; set => Set(ref _s.OnboardingDone, value); }
 
     /// <summary>The calibrations made with the active camera, by display id.</summary>
     public IReadOnlyDictionary<string, ScreenCalibration> Calibration =>
