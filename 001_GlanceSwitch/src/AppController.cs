@@ -59,8 +59,6 @@ internal sealed class AppController : IDisposable
 
     public void Start(bool autostart)
     {
-        // A tray app: closing its last window must not end it; Quit does.
-        Application.Current.ShutdownMode = ShutdownMode.OnExplicitShutdown;
         _state.Displays = DisplayService.All();
         SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
 
