@@ -240,6 +240,9 @@ internal sealed class AppController : IDisposable
         var session = new CalibrationSession(displays, all, keeping);
         var window = new CalibrationWindow(session);
         session.Finished += results => _ui.BeginInvoke(() => OnCalibrated(session, window, results));
+        // Closing the window any other way than Esc (Alt+F4, say) cancels the session too; once
+        // it has finished, Cancel does nothing.
+        window.Closed += (_, _) => session.Cancel();
         _calibration = session;
         _calibrationWindow = window;
         _dot?.Hide();
@@ -250,6 +253,8 @@ internal sealed class AppController : IDisposable
     /// with them, as the settings promise.</summary>
     private void OnCalibrated(CalibrationSession session, CalibrationWindow window, Dictionary<string, ScreenCalibration>? results)
     {
+        // Runs after the finishing event, so a window closed by the user is closed by now, and
+        // Close on a closed window does nothing.
         window.Close();
         if (_calibration == session)
         {
