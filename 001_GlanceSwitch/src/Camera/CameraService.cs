@@ -63,6 +63,7 @@ sealed class CameraService : IDisposable
         _watcher = DeviceInformation.CreateWatcher(DeviceClass.VideoCapture);
         _watcher.Added += (_, _) => { if (_watcherReady) CamerasChanged?.Invoke(); };
         _watcher.Removed += (_, _) => { if (_watcherReady) CamerasChanged?.Invoke(); };
+        _watcher.Updated += (_, _) => { };  // without an Updated handler, Added and Removed stop after the first enumeration
         _watcher.EnumerationCompleted += (_, _) => _watcherReady = true;
         _watcher.Start();
     }
