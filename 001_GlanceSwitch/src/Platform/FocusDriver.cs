@@ -60,7 +60,8 @@ internal sealed class FocusDriver : IFocusDriver
         // Never a click in another app: only when the pane's middle still shows this window.
         var middle = new Native.POINT { X = (int)pane.Bounds.MidX, Y = (int)pane.Bounds.MidY };
         if (Native.GetAncestor(Native.WindowFromPoint(middle), Native.GA_ROOT) != window.Hwnd) return;
-        Native.GetCursorPos(out var back);
+        // The pointer stays in the pane, as FocusDisplay leaves it at the gaze point: SendInput only
+        // queues the buttons, which act wherever the pointer is when Windows takes them.
         Native.SetCursorPos(middle.X, middle.Y);
         var click = new[]
         {
@@ -68,7 +69,6 @@ internal sealed class FocusDriver : IFocusDriver
             new Native.INPUT { type = Native.INPUT_MOUSE, mi = new Native.MOUSEINPUT { dwFlags = Native.MOUSEEVENTF_LEFTUP } },
         };
         Native.SendInput(2, click, Marshal.SizeOf<Native.INPUT>());
-        Native.SetCursorPos(back.X, back.Y);
         TrackingLog.Focus("clicked pane");
     }
 
