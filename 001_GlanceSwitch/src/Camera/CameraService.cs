@@ -135,6 +135,7 @@ sealed class CameraService : IDisposable
         foreach (var mode in new[] { MediaCaptureSharingMode.SharedReadOnly, MediaCaptureSharingMode.ExclusiveControl })
         {
             var capture = new MediaCapture();
+            MediaFrameReader? reader = null;
             try
             {
                 await capture.InitializeAsync(new MediaCaptureInitializationSettings
@@ -152,7 +153,7 @@ sealed class CameraService : IDisposable
 
                 if (mode == MediaCaptureSharingMode.ExclusiveControl) await PreferHd(source);
 
-                var reader = await capture.CreateFrameReaderAsync(source, Windows.Media.MediaProperties.MediaEncodingSubtypes.Bgra8);
+                reader = await capture.CreateFrameReaderAsync(source, Windows.Media.MediaProperties.MediaEncodingSubtypes.Bgra8);
                 reader.AcquisitionMode = MediaFrameReaderAcquisitionMode.Realtime;
                 reader.FrameArrived += OnFrameArrived;
 
@@ -181,6 +182,7 @@ sealed class CameraService : IDisposable
             catch (UnauthorizedAccessException ex)
             {
                 // Privacy off: every mode denies alike, so don't bother with the next one.
+                reader?.Dispose();
                 capture.Dispose();
                 Report(CameraProblem.AccessDenied, "Camera access is off in Windows privacy settings");
                 AppLogWrite("camera access denied: " + ex.Message);
@@ -188,6 +190,7 @@ sealed class CameraService : IDisposable
             }
             catch (Exception ex) when (ex is System.Runtime.InteropServices.COMException or InvalidOperationException or ArgumentException)
             {
+                reader?.Dispose();
                 capture.Dispose();
                 lastError = ex;
             }
@@ -301,18 +304,28 @@ sealed class CameraService : IDisposable
                     if (now < _nextFrameDue - 0.012) continue;
                     _nextFrameDue = Math.Max(_nextFrameDue, now - 1.0 / MaxFps) + 1.0 / MaxFps;
 
-                    // The stream's parts must be image/jpeg; JpegBitmapDecoder handles that.
-                    var source = new FormatConvertedBitmap(
-                        new JpegBitmapDecoder(new MemoryStream(bytes), BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames[0],
-                        System.Windows.Media.PixelFormats.Bgra32, null, 0);
-                    var width = source.PixelWidth;
-                    var height = source.PixelHeight;
-                    if (_pixels.Length != width * height * 4) _pixels = new byte[width * height * 4];
-                    source.CopyPixels(_pixels, width * 4, 0);
-                    Analyze(new Frame(_pixels, width, height, width * 4), now, generation);
+                    try
+                    {
+                        // The stream's parts must be image/jpeg; JpegBitmapDecoder handles that.
+                        var source = new FormatConvertedBitmap(
+                            new JpegBitmapDecoder(new MemoryStream(bytes), BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames[0],
+                            System.Windows.Media.PixelFormats.Bgra32, null, 0);
+                        var width = source.PixelWidth;
+                        var height = source.PixelHeight;
+                        if (_pixels.Length != width * height * 4) _pixels = new byte[width * height * 4];
+                        source.CopyPixels(_pixels, width * 4, 0);
+                        Analyze(new Frame(_pixels, width, height, width * 4), now, generation);
+                    }
+                    catch (Exception ex) when (ex is not OperationCanceledException)
+                    {
+                        // A part that won't decode or analyse is dropped like a skipped frame; on
+                        // this thread the exception would end the process.
+                        AppLogWrite("network camera frame: " + ex.Message);
+                    }
                 }
             }
-            catch (OperationCanceledException) { }
+            // The read loop disposes the semaphore when it ends; the stop it reports cancels the token.
+            catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException) { }
         }) { IsBackground = true, Name = "Glance Switch network camera analysis" }.Start();
 
         try
