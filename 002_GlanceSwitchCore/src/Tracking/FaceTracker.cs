@@ -30,7 +30,7 @@ public sealed class FaceTracker : IDisposable
     {
         // All three sessions share these options: two threads within an operator and sequential
         // execution.
-        var options = new SessionOptions
+        using var options = new SessionOptions
         {
             GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL,
             ExecutionMode = ExecutionMode.ORT_SEQUENTIAL,
