@@ -780,7 +780,7 @@ internal sealed partial class OnboardingWindow : Window
         // Autostart is read back after writing, so the switch shows the state that actually took
         // effect rather than the click.
         login.Click += delegate { GlanceSwitch.Platform.Autostart.Enabled = login.IsChecked == true; login.IsChecked = GlanceSwitch.Platform.Autostart.Enabled; };
-        var loginRow = InfoRow("\uE7E8", "Launch at sign-in", "Start Glance Switch automatically when you sign in to Windows.");
+        var loginRow = InfoRow("\uE7E8", "Launch at sign-in", Info.Login);
         Grid.SetColumn(login, 2);
         loginRow.Children.Add(login);
         card.Children.Add(loginRow);

@@ -52,35 +52,35 @@ internal sealed class SettingsWindow : Window
         content.Children.Add(new Border { Height = 22 });
 
         content.Children.Add(Kit.Section("\uE7F4", "Switching screens",
-            "With more than one display, Glance Switch notices which screen your head is turned toward and moves focus to it, choosing the window you're looking at there.",
+            Info.ScreensSection,
             Kit.SliderRow("Delay before switching",
                 "Quick glances shorter than this are ignored.",
-                "How long you must keep facing another screen before focus moves there. Lower is faster; higher ignores quick glances.",
+                Info.Dwell,
                 settings, nameof(AppSettings.DwellMs), 50, 1000, 50, "Fast", "Deliberate",
                 v => $"{v:0} ms"),
             Kit.SliderRow("Head turn needed",
                 "How far you turn before the other screen takes over.",
-                "Where the boundary between two screens sits. 50% is halfway across the gap between the nearest calibration dots of each screen (their facing edges). Lower switches with less head movement; higher needs a bigger turn and avoids switches when you look at the edge of a screen.",
+                Info.SwitchPoint,
                 settings, nameof(AppSettings.SwitchPoint), 0.30, 0.70, 0.05, "Slight", "Full",
                 v => $"{Math.Round(v * 100):0}%")));
 
         // Kept so the switch below can grey it out while looking within a screen is turned off.
         var withinDwell = Kit.SliderRow("Delay before switching",
             "How long to look at a pane before it gets focus.",
-            "How long you must keep looking at another window or pane on the same screen before it gets focus.",
+            Info.WithinDwell,
             settings, nameof(AppSettings.WithinDwellMs), 50, 1500, 50, "Fast", "Deliberate",
             v => $"{v:0} ms");
 
         var click = Kit.Row("Click to focus panes when needed",
             "Terminals and editors only, when they refuse other ways.",
-            "Some terminals and editors don't let other apps focus a split pane directly. When that happens, Glance Switch clicks the middle of the pane you're looking at. It never clicks in other apps. In code editors that click also moves the text cursor; turn this off if that bothers you.",
+            Info.Click,
             Kit.Switch(settings, nameof(AppSettings.AllowClick), "Click to focus panes when needed"));
 
         content.Children.Add(Kit.Section("\uF57C", "Within the same screen",
-            "On the screen you're already facing, Glance Switch can also move focus between side-by-side windows, and between split panes in terminals and code editors, by following where your eyes land.",
+            Info.WithinSection,
             Kit.Row("Focus the window or pane I look at",
                 "Side-by-side windows; split panes in terminals and code editors.",
-                "Also move focus to the window you're looking at on the same screen, and to split panes in terminals and code editors (Windows Terminal, VS Code, Cursor, Visual Studio, JetBrains…). Only windows side by side switch — snapped or tiled. Windows stacked on top of each other stay as they are, so a glance never buries the one you're using. Uses the dot-by-dot calibration, head direction and eye position.",
+                Info.Within,
                 Kit.Switch(settings, nameof(AppSettings.FocusWithinScreen), "Focus the window or pane I look at")),
             withinDwell, click));
 
@@ -88,13 +88,13 @@ internal sealed class SettingsWindow : Window
         // matters while you're actually typing.
         var grace = Kit.SliderRow("Typing pause",
             "How long after your last keystroke to keep waiting.",
-            "How long switching stays paused after your last keystroke, both between screens and within a screen. Longer covers pauses to think mid-sentence; shorter lets focus follow your eyes sooner.",
+            Info.TypingGrace,
             settings, nameof(AppSettings.TypingGraceSeconds), 1, 10, 0.5, "Short", "Long",
             v => $"{v:0.0} s");
 
         content.Children.Add(Kit.Section("\uE765", "While typing", null, Kit.Row("Wait while I'm typing",
             "Panes and screens stay put while you type.",
-            "While you type, focus stays on the window or pane you're typing in, so glancing at another pane to read doesn't steal your keystrokes. Switching screens waits too; focus follows your eyes again once the typing pause below has passed.",
+            Info.Typing,
             Kit.Switch(settings, nameof(AppSettings.PauseWhileTyping), "Wait while I'm typing")), grace));
 
         var login = new CheckBox { Style = Kit.Style("Switch"), IsChecked = Autostart.Enabled };
@@ -109,13 +109,13 @@ internal sealed class SettingsWindow : Window
 
         content.Children.Add(Kit.Section("\uE713", "Behavior", null,
             Kit.Row("Learn from my clicks", "Each click quietly improves accuracy.",
-                "Every click on the screen you're facing is used as an extra calibration point (you look where you click). Accuracy keeps improving and adapts when you sit closer, farther or off to one side. Recalibrating clears what was learned.",
+                Info.Learn,
                 Kit.Switch(settings, nameof(AppSettings.LearnFromClicks), "Learn from my clicks")),
             Kit.Row("Show gaze dot", "Roughly where Glance Switch thinks you're looking, not a precise pointer. Handy for testing.",
-                "Show a dot where Glance Switch thinks you're looking. It's a rough guide, not a precise pointer: a webcam can tell which screen and roughly which area you're looking at, so the dot can sit a few centimetres off and wobble. Useful to check calibration; turn it off for daily use.",
+                Info.Dot,
                 Kit.Switch(settings, nameof(AppSettings.ShowGazeDot), "Show gaze dot")),
             HotKeyRow(),
-            Kit.Row("Launch at sign-in", null, "Start Glance Switch automatically when you sign in to Windows.", login)));
+            Kit.Row("Launch at sign-in", null, Info.Login, login)));
 
         content.Children.Add(CameraSection());
         content.Children.Add(ScreensSection());
@@ -221,7 +221,7 @@ internal sealed class SettingsWindow : Window
         // than only in the tray.
         var problem = Kit.Text("", "Caption", color: Kit.Brush("Warning"));
         var grid = Kit.Row("Pause / resume shortcut", "Works in any app.",
-            "System-wide shortcut to pause or resume tracking. Click and type a new combination (must include Ctrl, Alt or Win). Esc cancels.",
+            Info.HotKey,
             recorder);
         var column = new Grid();
         column.RowDefinitions.Add(new RowDefinition());
@@ -289,9 +289,9 @@ internal sealed class SettingsWindow : Window
 
         return Kit.Section("\uE714", "Camera", null,
             Kit.Row("Camera", "Use the one that faces you directly.",
-                "Which camera to use. Automatic prefers a connected external camera and falls back to the built-in one, switching live as cameras are plugged in or removed. Pick a specific camera if the automatic choice doesn't face you directly. Each camera keeps its own calibration, so a new one needs calibrating once.",
+                Info.Camera,
                 picker),
-            Kit.Row("Live reading", null, "What the camera sees right now: head turn left/right (yaw), up/down (pitch), and the screen you're facing.", live));
+            Kit.Row("Live reading", null, Info.Live, live));
     }
 
     private StackPanel ScreensSection()
@@ -370,7 +370,7 @@ internal sealed class SettingsWindow : Window
         stack.Children.Add(list);
         stack.Children.Add(actionRow);
         var section = Kit.Section("\uE7B3", "Screens",
-            "Calibration stores where each screen is relative to your head and eyes. Moving closer or farther is compensated automatically; recalibrate if you move your laptop or monitors.",
+            Info.Screens,
             stack);
         // Privacy line, quiet, kept a little apart from the Calibrate buttons so it doesn't read
         // as a control.
