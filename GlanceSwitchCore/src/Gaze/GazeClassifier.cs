@@ -67,7 +67,7 @@ public sealed class GazeClassifier
         => Math.Sqrt((a.Yaw - b.Yaw) * (a.Yaw - b.Yaw) + (a.Pitch - b.Pitch) * (a.Pitch - b.Pitch));
 
     private static Tracking.Pose AsPose(CalPoint p)
-        => new(p.Yaw, p.Pitch, null, null, null, VerticalExtraDwell, 0.5, 0.5);
+        => new(p.Yaw, p.Pitch);
 
     public static CalPoint? NearestDot(Tracking.Pose pose, IReadOnlyList<CalPoint> dots)
         => dots.Count == 0 ? null : dots.MinBy(d => Distance(pose, d));

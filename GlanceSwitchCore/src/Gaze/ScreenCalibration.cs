@@ -38,7 +38,7 @@ public sealed class ScreenCalibration
     public string? EyeSignalName { get; set; }
     public bool? EyesHelp { get; set; }
 
-    [JsonIgnore] public bool EyesMatch => EyeSignalName == "win-iris1";
+    [JsonIgnore] public bool EyesMatch => EyeSignalName == EyeSignal.Current;
 
     /// <summary>
     /// A null EyesHelp counts as a yes. Only an explicit false falls back to the head model.
@@ -66,7 +66,7 @@ public sealed class ScreenCalibration
         Center = Dots.Count > 0 ? Dots[0] : new(0, 0);   // the session opens on the centre dot
 
         CalibrationSamples = samples.ToList();
-        EyeSignalName = "win-iris1";
+        EyeSignalName = EyeSignal.Current;
         // EyeSignalName must be set before the checks below, because SelfCheck(true) returns null
         // unless EyesMatch holds.
         Refit();

@@ -1,5 +1,6 @@
 using System.Numerics;
 using Microsoft.ML.OnnxRuntime;
+using Microsoft.ML.OnnxRuntime.Tensors;
 
 namespace GlanceSwitch.Core.Tracking;
 
@@ -166,8 +167,8 @@ public sealed class FaceTracker : IDisposable
         double angle = NormalizeRadians(-Math.Atan2(-(best.Ly - best.Ry), best.Lx - best.Rx));
         // The square crop is 1.5 times the detection's larger side, so the mesh sees the whole
         // head with margin.
-        double side2 = Math.Max(best.W, best.H) * 1.5;
-        return new RotatedRect(best.X, best.Y, side2, side2, angle);
+        double cropSide = Math.Max(best.W, best.H) * 1.5;
+        return new RotatedRect(best.X, best.Y, cropSide, cropSide, angle);
     }
 
     private readonly float[] _detectorInput = new float[DetectorSize * DetectorSize * 3];
@@ -198,15 +199,15 @@ public sealed class FaceTracker : IDisposable
             // crop. The anchor is added, then Px/Py map the result back into the frame, e.g. u =
             // 0.5 lands on box.CenterX.
             found.Add(new Detection(score,
-                Px(regressors[b] / 128 + ax), Py(regressors[b + 1] / 128 + ay),
-                regressors[b + 2] / 128 * box.Width, regressors[b + 3] / 128 * box.Height,
-                Px(regressors[b + 4] / 128 + ax), Py(regressors[b + 5] / 128 + ay),
-                Px(regressors[b + 6] / 128 + ax), Py(regressors[b + 7] / 128 + ay)));
+                Px(regressors[b] / DetectorSize + ax), Py(regressors[b + 1] / DetectorSize + ay),
+                regressors[b + 2] / DetectorSize * box.Width, regressors[b + 3] / DetectorSize * box.Height,
+                Px(regressors[b + 4] / DetectorSize + ax), Py(regressors[b + 5] / DetectorSize + ay),
+                Px(regressors[b + 6] / DetectorSize + ax), Py(regressors[b + 7] / DetectorSize + ay)));
         }
         return found;
     }
 
-    /// <summary>One detection: score, box, and the two eye landmarks the codec returns.</summary>
+    /// <summary>One detection: score, box, and the two eye landmarks the detector returns.</summary>
     private readonly record struct Detection(double Score, double X, double Y, double W, double H,
         double Rx, double Ry, double Lx, double Ly);
 
@@ -285,11 +286,11 @@ public sealed class FaceTracker : IDisposable
         // the axis.
         var across = p[263] - p[33] + (p[362] - p[133]) + (p[454] - p[234]);
         var down = p[152] - p[10] + (p[0] - p[168]);
-        var across3 = Vector3.Normalize(across);
+        var acrossAxis = Vector3.Normalize(across);
         // The down vector has its component along across removed, making the two axes orthogonal
         // before the cross product.
-        var down3 = Vector3.Normalize(down - Vector3.Dot(down, across3) * across3);
-        var facing = -Vector3.Cross(across3, down3);
+        var downAxis = Vector3.Normalize(down - Vector3.Dot(down, acrossAxis) * acrossAxis);
+        var facing = -Vector3.Cross(acrossAxis, downAxis);
         // Yaw is zero when facing points along -Z, toward the camera. Pitch is the elevation of
         // facing above the X–Z plane.
         double yaw = Math.Atan2(facing.X, -facing.Z) * 180 / Math.PI;
@@ -304,7 +305,7 @@ public sealed class FaceTracker : IDisposable
     {
         double x = 0, y = 0, open = 0, weight = 0;
         // Each eye's two corners, and whether its crop is mirrored so both eyes read the same way round.
-        foreach (var (a, b, mirrored) in new[] { (p[33 + 0], p[133], false), (p[362], p[263], true) })
+        foreach (var (a, b, mirrored) in new[] { (p[33], p[133], false), (p[362], p[263], true) })
         {
             // Within each pair, take the corners left to right.
             var left = a.X <= b.X ? a : b;
@@ -375,12 +376,12 @@ public sealed class FaceTracker : IDisposable
 
     internal static (double x, double y) PointAt(float[] array, int i) => (array[i * 3], array[i * 3 + 1]);
 
-    private static Microsoft.ML.OnnxRuntime.IDisposableReadOnlyCollection<DisposableNamedOnnxValue> Run(
+    private static IDisposableReadOnlyCollection<DisposableNamedOnnxValue> Run(
         InferenceSession session, float[] input, int size)
     {
         // The input buffer is laid out as NCHW with a single image. Every model here takes an
         // input named "image".
-        var tensor = new Microsoft.ML.OnnxRuntime.Tensors.DenseTensor<float>(input, [1, 3, size, size]);
+        var tensor = new DenseTensor<float>(input, [1, 3, size, size]);
         return session.Run([NamedOnnxValue.CreateFromTensor("image", tensor)]);
     }
 }
