@@ -140,7 +140,7 @@ internal static class SelfTest
                     {
                         // Window process IDs are compared as unsigned values against the started
                         // process IDs.
-                        if ((uint)WindowSystem.ProcessId(w) == procs[i].Id && WindowSystem.IsAppWindow(w))
+                        if (WindowSystem.ProcessId(w) == procs[i].Id && WindowSystem.IsAppWindow(w))
                         {
                             handles[i] = w;
                         }

@@ -81,11 +81,11 @@ sealed class CameraService : IDisposable
             if (color is null) continue;
 
             var panel = color.DeviceInformation?.EnclosureLocation?.Panel;
-            var external = panel is null or Windows.Devices.Enumeration.Panel.Unknown;
+            var external = panel is null or Panel.Unknown;
             var name = group.DisplayName;
-            var virtual_ = name.Contains("virtual", StringComparison.OrdinalIgnoreCase)
+            var isVirtual = name.Contains("virtual", StringComparison.OrdinalIgnoreCase)
                 || name.Contains("OBS", StringComparison.Ordinal);
-            cameras.Add(new CameraInfo(group.Id, name, external, virtual_));
+            cameras.Add(new CameraInfo(group.Id, name, external, isVirtual));
         }
         return cameras;
     }
@@ -425,9 +425,9 @@ sealed class CameraService : IDisposable
         SoftwareBitmap? converted = null;
         try
         {
-            if (bitmap.BitmapPixelFormat != Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8)
-                converted = bitmap = SoftwareBitmap.Convert(bitmap, Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8,
-                    Windows.Graphics.Imaging.BitmapAlphaMode.Ignore);
+            if (bitmap.BitmapPixelFormat != BitmapPixelFormat.Bgra8)
+                converted = bitmap = SoftwareBitmap.Convert(bitmap, BitmapPixelFormat.Bgra8,
+                    BitmapAlphaMode.Ignore);
 
             var width = bitmap.PixelWidth;
             var height = bitmap.PixelHeight;

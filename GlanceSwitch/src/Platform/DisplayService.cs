@@ -28,17 +28,17 @@ internal static class DisplayService
             var device = info.szDevice;
             // A missing entry leaves the default tuple: null strings and false.
             names.TryGetValue(device, out var monitorIdentity);   // (device path, friendly name, built-in)
-            var endpoint = string.IsNullOrEmpty(monitorIdentity.Item1)
+            var endpoint = string.IsNullOrEmpty(monitorIdentity.Path)
                 ? device
-                : monitorIdentity.Item1;                          // identity is the path when there is one
-            var built = monitorIdentity.Item3 ? "Built-in Display"
-                : !string.IsNullOrWhiteSpace(monitorIdentity.Item2) ? monitorIdentity.Item2 : $"Display {index}";
+                : monitorIdentity.Path;                           // identity is the path when there is one
+            var name = monitorIdentity.Internal ? "Built-in Display"
+                : !string.IsNullOrWhiteSpace(monitorIdentity.Name) ? monitorIdentity.Name : $"Display {index}";
             // Only the X DPI is used; 144 DPI gives scale 1.5. A failed call falls back to 1.0.
             var dpi = Native.GetDpiForMonitor(handle, 0, out var x, out _) == 0 ? x / 96.0 : 1.0;
             displays.Add(new Geo.Display(
-                endpoint, built,
+                endpoint, name,
                 new Geo.RectD(rc.Left, rc.Top, rc.Right - rc.Left, rc.Bottom - rc.Top),
-                dpi, monitorIdentity.Item3));
+                dpi, monitorIdentity.Internal));
             index++;
         }
         // Displays sharing a name get a positional suffix.
@@ -75,7 +75,7 @@ internal static class DisplayService
             // uses the returned count.
             if (Native.QueryDisplayConfig(Native.QDC_ONLY_ACTIVE_PATHS, ref pathCount, paths,
                     ref modeCount, modes, IntPtr.Zero) != 0) return names;
-            for (var i = 0; i < (int)pathCount; i++)
+            for (var i = 0; i < pathCount; i++)
             {
                 var path = paths[i];
                 var source = new Native.DISPLAYCONFIG_SOURCE_DEVICE_NAME

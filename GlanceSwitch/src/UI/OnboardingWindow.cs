@@ -352,9 +352,9 @@ internal sealed partial class OnboardingWindow : Window
         // With two or more screens and the screen checklist not yet finished, Next is labelled
         // "Skip" in the secondary style. Once both screen changes are seen, it becomes a primary
         // "Continue".
-        var alreadyOk = Step == OnboardingStep.TryIt && _state.Displays.Count >= 2 && _screenChanges < 2;
-        _next.Content = Step == OnboardingStep.Welcome ? "Get Started" : alreadyOk ? "Skip" : "Continue";
-        _next.Style = Kit.Style(alreadyOk ? "LargeSecondaryButton" : "LargePrimaryButton");
+        var canSkip = Step == OnboardingStep.TryIt && _state.Displays.Count >= 2 && _screenChanges < 2;
+        _next.Content = Step == OnboardingStep.Welcome ? "Get Started" : canSkip ? "Skip" : "Continue";
+        _next.Style = Kit.Style(canSkip ? "LargeSecondaryButton" : "LargePrimaryButton");
         _next.IsEnabled = true;
     }
 
@@ -623,7 +623,7 @@ internal sealed partial class OnboardingWindow : Window
         return Kit.Card(row, 14);
     }
 
-    // ---- 3. Settings step --------------------------------------------------
+    // ---- Settings step -----------------------------------------------------
 
     private UIElement SettingsPage()
     {
@@ -678,7 +678,7 @@ internal sealed partial class OnboardingWindow : Window
         return Kit.Card(panel, 16);
     }
 
-    // ---- 4. Try it --------------------------------------------------------
+    // ---- Try it -----------------------------------------------------------
 
     private UIElement TryIt()
     {
@@ -700,7 +700,7 @@ internal sealed partial class OnboardingWindow : Window
         mapStack.Children.Add(map);
         mapStack.Children.Add(facing);
         var mapCard = Kit.Card(mapStack, 16);
-        ((FrameworkElement)map).Loaded += delegate { map.Redraw(); };
+        map.Loaded += delegate { map.Redraw(); };
 
         var tasks = new StackPanel();
         tasks.Children.Add(Kit.Text("Your checklist", "Heading", 15));
@@ -737,9 +737,9 @@ internal sealed partial class OnboardingWindow : Window
         var row = new Grid { Margin = new Thickness(0, 12, 0, 0) };
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        var b = Kit.Icon(done ? "\uE930" : "\uEA3A", 18, done ? Kit.Brush("Accent") : Kit.Brush("InkTertiary"));
-        b.VerticalAlignment = VerticalAlignment.Top;
-        row.Children.Add(b);
+        var check = Kit.Icon(done ? "\uE930" : "\uEA3A", 18, done ? Kit.Brush("Accent") : Kit.Brush("InkTertiary"));
+        check.VerticalAlignment = VerticalAlignment.Top;
+        row.Children.Add(check);
         var t = Kit.Text(text, "Body", 14, color: Kit.Brush("Ink"));
         t.Margin = new Thickness(10, 0, 0, 0);
         Grid.SetColumn(t, 1);
@@ -749,7 +749,7 @@ internal sealed partial class OnboardingWindow : Window
         return row;
     }
 
-    // ---- 5. Done ----------------------------------------------------------
+    // ---- Done -------------------------------------------------------------
 
     private UIElement Done()
     {
@@ -795,11 +795,11 @@ internal sealed partial class OnboardingWindow : Window
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         row.Children.Add(IconBadge(glyph));
-        var text2 = new StackPanel { Margin = new Thickness(14, 0, 14, 0), VerticalAlignment = VerticalAlignment.Center };
-        text2.Children.Add(Kit.Text(title, "Heading", 15));
-        text2.Children.Add(Kit.Text(text, "Body", 13));
-        Grid.SetColumn(text2, 1);
-        row.Children.Add(text2);
+        var texts = new StackPanel { Margin = new Thickness(14, 0, 14, 0), VerticalAlignment = VerticalAlignment.Center };
+        texts.Children.Add(Kit.Text(title, "Heading", 15));
+        texts.Children.Add(Kit.Text(text, "Body", 13));
+        Grid.SetColumn(texts, 1);
+        row.Children.Add(texts);
         return row;
     }
 }
