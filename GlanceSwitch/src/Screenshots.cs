@@ -116,8 +116,8 @@ internal static class Screenshots
                 var screen = new Display("shot", "DELL U2723QE", new RectD(0, 0, 1280, 720), 1, false);
                 var session = new CalibrationSession([screen],
                     [screen, new Display("right", "Right", new RectD(1280, 0, 1280, 720), 1, false)]);
-                // Start runs after the window exists, presumably so the window observes the
-                // change; the session is cancelled before the next one is made.
+                // Start runs after the window exists, so the window receives the session's first
+                // display and view; the session is cancelled before the next one is made.
                 await Shot("calibration-start", () => { var w = new CalibrationWindow(session); session.Start(); return w; });
 
                 session.Cancel();

@@ -356,9 +356,8 @@ internal sealed class SettingsWindow : Window
                 // Reached when all screens are calibrated or none are; with none the button reads
                 // "Calibrate…" and is primary, with all it is primary only when drift or a layout
                 // change calls for it.
-                var refreshAll = anyCalibrated;
-                buttons.Children.Add(Kit.Button(refreshAll ? "Recalibrate…" : "Calibrate…", _recalibrate,
-                    isPrimary: !refreshAll || _state.DriftedDisplays.Count > 0 || _state.LayoutChanged));
+                buttons.Children.Add(Kit.Button(anyCalibrated ? "Recalibrate…" : "Calibrate…", _recalibrate,
+                    isPrimary: !anyCalibrated || _state.DriftedDisplays.Count > 0 || _state.LayoutChanged));
             }
         }
         // Watched on both sources, because the pills and buttons read Calibration from settings

@@ -337,18 +337,18 @@ public sealed class CalibrationSession
             // These are the overlap of the other screen with this one as fractions of this
             // screen's size, e.g. a neighbour covering rows 540 to 1080 of a 1080-high screen
             // gives 0.5 to 1.0.
-            var height = (Math.Max(me.Top, theirs.Top) - me.Top) / me.Height;
-            var height2 = (Math.Min(me.Bottom, theirs.Bottom) - me.Top) / me.Height;
-            var width = (Math.Max(me.Left, theirs.Left) - me.Left) / me.Width;
-            var width2 = (Math.Min(me.Right, theirs.Right) - me.Left) / me.Width;
+            var fromY = (Math.Max(me.Top, theirs.Top) - me.Top) / me.Height;
+            var toY = (Math.Min(me.Bottom, theirs.Bottom) - me.Top) / me.Height;
+            var fromX = (Math.Max(me.Left, theirs.Left) - me.Left) / me.Width;
+            var toX = (Math.Min(me.Right, theirs.Right) - me.Left) / me.Width;
             var x = left ? 0.03 : 0.97;
             var y = above ? 0.04 : 0.96;
             // An edge is used only when the shared stretch is more than two pixels long; otherwise
             // the two screens meet at a corner and get the single corner dot below.
-            if ((left || right) && (height2 - height) * me.Height > 2)
-                extra.AddRange(Spots(height, height2).Select(v => new PointD(x, v)));
-            else if ((above || below) && (width2 - width) * me.Width > 2)
-                extra.AddRange(Spots(width, width2).Select(v => new PointD(v, y)));
+            if ((left || right) && (toY - fromY) * me.Height > 2)
+                extra.AddRange(Spots(fromY, toY).Select(v => new PointD(x, v)));
+            else if ((above || below) && (toX - fromX) * me.Width > 2)
+                extra.AddRange(Spots(fromX, toX).Select(v => new PointD(v, y)));
             else if ((left || right) && (above || below))  // touching only at a corner
                 extra.Add(new PointD(x, y));
         }
